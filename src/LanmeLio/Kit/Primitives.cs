@@ -7,7 +7,7 @@ namespace LanmeLio.Kit
     /// <summary>
     /// Neutral is 0, so an unset Tone reads as Neutral.
     /// </summary>
-    internal enum Tone { Neutral, Good, Warn, Bad, Info }
+    internal enum Tone { Neutral, Good, Warn, Bad, Info, None }
     internal enum MarkGlyph
     {
         /// <summary>
