@@ -1,16 +1,10 @@
-// SKELETON: compile-only placeholders, replaced by issue 6 and 7.
+// SKELETON: compile-only placeholders, replaced by issues 2 and 6.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 
 namespace LanmeLio.LabelScanner
 {
-    internal sealed class QrCode
-    {
-        public static QrCode EncodeText(string text) { throw new NotImplementedException(); }
-        public Bitmap Render(int scale, int border, Color dark, Color light) { throw new NotImplementedException(); }
-    }
-
     internal static class DemoLabels
     {
         public static Dictionary<string, string> LoadBundled() { return new Dictionary<string, string>(); }
