@@ -73,7 +73,9 @@ namespace Windows.Media.Ocr
                         bmp.UnlockBits(data);
                         bmp.Save(png, ImageFormat.Png);
                     }
-                    return Parse(Tesseract("\"" + png + "\" stdout -l eng tsv"));
+                    // Windows reads lines that run across the image only, so tesseract's search for
+                    // vertical lines is off: a label photographed sideways is left for the app to turn.
+                    return Parse(Tesseract("\"" + png + "\" stdout -l eng -c textord_tabfind_vertical_text=0 tsv"));
                 }
                 finally { File.Delete(png); }
             });
