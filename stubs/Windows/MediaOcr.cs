@@ -73,9 +73,10 @@ namespace Windows.Media.Ocr
                         bmp.UnlockBits(data);
                         bmp.Save(png, ImageFormat.Png);
                     }
-                    // Windows reads lines that run across the image only, so tesseract's search for
-                    // vertical lines is off: a label photographed sideways is left for the app to turn.
-                    return Parse(Tesseract("\"" + png + "\" stdout -l eng -c textord_tabfind_vertical_text=0 tsv"));
+                    // Windows reads only lines that run across the image. Page mode 4 (a column of
+                    // lines) does the same, where the default mode also reads sideways text, so a
+                    // label photographed turned is left for the app to turn.
+                    return Parse(Tesseract("\"" + png + "\" stdout -l eng --psm 4 tsv"));
                 }
                 finally { File.Delete(png); }
             });
