@@ -44,7 +44,7 @@ public class LookupTests
                     {
                         var ctx = listener.GetContext();
                         // Without the Accept header the site's answer would be refused.
-                        ctx.Response.StatusCode = ctx.Request.AcceptTypes.Contains("application/json") ? status : 406;
+                        ctx.Response.StatusCode = ctx.Request.Headers["Accept"] == "application/json" ? status : 406;
                         var bytes = Encoding.UTF8.GetBytes(body);
                         ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
                         ctx.Response.Close();
