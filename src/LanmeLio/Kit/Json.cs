@@ -23,10 +23,6 @@ namespace LanmeLio.Kit
             {
                 throw new FormatException(ex.Message, ex);
             }
-            catch (InvalidOperationException ex)
-            {
-                throw new FormatException(ex.Message, ex);
-            }
         }
 
         private static object Get(object obj, string key)
