@@ -78,6 +78,10 @@ namespace LanmeLio.LabelScanner
         // network request at all.
         public static Dictionary<string, string> Bundled { get; set; }
 
+        // Set by --offline: a request the bundled answers don't serve fails instead of reaching
+        // the network.
+        public static bool Offline { get; set; }
+
         private static readonly CultureInfo C = CultureInfo.InvariantCulture;
 
         // Combine the parts in this order, dropping repeats:
@@ -295,6 +299,7 @@ namespace LanmeLio.LabelScanner
                 }
             }
 
+            if (Offline) throw new HttpFailure("Offline test mode (--offline).", 0);
             // Only network calls are counted; bundled answers leave Requests unchanged.
             outcome.Requests++;
             return Parse(Http.GetJson(BuildUrl(pn, name, wh), TimeoutMs));

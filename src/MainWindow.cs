@@ -74,6 +74,7 @@ namespace LanmeLio.LabelScanner
             this.demoFlag = KitProgram.HasFlag(this.args, "--demo");
             this.demoPhone = KitProgram.HasFlag(this.args, "--demo-phone");
             this.offline = KitProgram.HasFlag(this.args, "--offline");
+            LabelLookup.Offline = this.offline;
             this.phoneBind = KitProgram.Option(this.args, "--phone-bind");
             this.testOut = KitProgram.Option(this.args, "--test-out");
 

@@ -11,7 +11,7 @@ public class StartTests
     public void TheWindowOpensOnTheStartView()
     {
         AppInfo.Init("LanmeLio Battery Label Scanner", "label", "1.0");
-        using (var window = new MainWindow(new[] { "--offline" }))
+        using (var window = new MainWindow(new string[0]))
         {
             window.Show();
             Application.DoEvents();
