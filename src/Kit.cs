@@ -443,8 +443,10 @@ namespace LanmeLio.LabelScanner
                 // tolerance absorbs float rounding.
                 if (boxFont == null || Math.Abs(boxFont.Size - T.F(21)) > 0.1f)
                 {
-                    if (boxFont != null) boxFont.Dispose();
+                    var old = boxFont;
                     boxFont = new Font("Segoe UI Semibold", T.F(21), FontStyle.Regular, GraphicsUnit.Pixel);
+                    if (box != null && box.Font == old) box.Font = boxFont;
+                    if (old != null) old.Dispose();
                 }
                 return boxFont;
             }

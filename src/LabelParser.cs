@@ -579,7 +579,7 @@ namespace LanmeLio.LabelScanner
                 // the old one only if it scored higher on its own. Example: a first reading of 40
                 // and a second of 50 give 55, with the second's source and raw text. A second
                 // reading of 30 gives 45 and keeps the first reading's source and raw text.
-                if (score > ex.Score - 5 * (ex.Occurrences - 1))
+                if (score > ex.Score - 5 * Math.Min(2, ex.Occurrences - 1))
                 {
                     ex.Score = score + 5 * Math.Min(2, ex.Occurrences - 1);
                     // Never let a free-form reading of the same text replace the labelled source.

@@ -392,10 +392,11 @@ namespace LanmeLio.LabelScanner
         {
             // Bumping lookupGen as well makes a lookup still running for the previous photo land
             // as stale in LookupDone. lookupRunning is cleared so the new results view doesn't
-            // show its progress card.
+            // show its progress card, and the search button it disabled is enabled again.
             this.scanGen++;
             this.lookupGen++;
             this.lookupRunning = false;
+            this.label.SetSearchEnabled(true);
             this.view = View.Scanning;
             this.showNotice = false;
             this.SetSubtitle("Reading the label…");
@@ -477,8 +478,9 @@ namespace LanmeLio.LabelScanner
             }
             this.scan = o;
             this.lookup = null;
-            // Label may be null on the outcome; an empty LabelInfo keeps the checks below simple.
-            var l = o.Label ?? new LabelInfo();
+            // Label may be null on the outcome; an empty LabelInfo put in its place keeps the checks
+            // below, and the later reads of scan.Label, simple.
+            var l = o.Label ?? (o.Label = new LabelInfo());
             var best = l.Best;
             this.Test("scan rot=" + o.Rotation + " pn=" + (best != null ? best.Text : "-") +
                 " V=" + l.Volts + " mAh=" + l.Mah + " Wh=" + l.Wh + " cells=" + l.Cells +
@@ -991,9 +993,9 @@ namespace LanmeLio.LabelScanner
             if (names.Count == 0)
                 return b.ModelCount > 0 ? "Fits " + Fmt.Plural(b.ModelCount.Value, "laptop model", "laptop models") + "." : null;
             var text = "Fits " + string.Join(", ", names.Take(4).ToArray());
-            // Remaining models are counted against the whole top list. Example: ModelCount 10 with
+            // Remaining models are counted against the names shown. Example: ModelCount 10 with
             // 3 top models gives "Fits A, B, C and 7 more models."
-            var more = b.ModelCount.HasValue ? b.ModelCount.Value - b.TopModels.Count : 0;
+            var more = b.ModelCount.HasValue ? b.ModelCount.Value - Math.Min(4, names.Count) : 0;
             if (more > 0) text += " and " + Fmt.Plural(more, "more model", "more models");
             return text + ".";
         }

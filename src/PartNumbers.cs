@@ -101,7 +101,7 @@ namespace LanmeLio.LabelScanner
 
         // Cell counts like 2P2S, 3S1P, 4C1P, 11IL14.4V: short and uninformative.
         private static readonly Regex CellCode = new Regex(
-            @"^\d{1,2}[I1L][CNFLMR][PRC]|^\d[SP]\d[SP]$|CELLS?$",
+            @"^\d{1,2}[I1L][CNFLMR][PRC]|^\d[SPC]\d[SP]$|CELLS?$",
             RegexOptions.CultureInvariant);
 
         // Serial-number shapes that are a long run of hex. Real part numbers
@@ -238,7 +238,7 @@ namespace LanmeLio.LabelScanner
             var upper = new List<char>();
             foreach (char r in t)
             {
-                char c = r == '\u2013' || r == '\u2014' || r == '\u2010' || r == '\u2011' || r == '_' ? '-' : r;
+                char c = r == '\u2013' || r == '\u2014' || r == '\u2012' || r == '\u2010' || r == '\u2011' || r == '\u2212' || r == '_' ? '-' : r;
                 if (!char.IsWhiteSpace(c)) upper.Add(c);
             }
 
@@ -294,7 +294,7 @@ namespace LanmeLio.LabelScanner
             var list = new List<string>();
             foreach (var r in results)
             {
-                if (list.Count > max) break;
+                if (list.Count >= max) break;
                 // Readings are checked with the lower, labelled bar.
                 if (!list.Contains(r.Text) && Plausible(r.Text, true))
                     list.Add(r.Text);

@@ -79,4 +79,15 @@ public class ImagingTests
             }
         }
     }
+
+    [Fact]
+    public void ReadingsOfAnAmbiguousNumberKeepToTheLimitAsked()
+    {
+        string maker;
+        bool known;
+        // B41N1513 has five characters that read two ways, so it has 32 readings.
+        var reads = PartNumbers.Readings("B41N1513", 2, out maker, out known);
+        Assert.Equal(2, reads.Count);
+        Assert.Equal(reads.Distinct(), reads);
+    }
 }

@@ -1,8 +1,14 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using LanmeLio.Kit;
 using LanmeLio.LabelScanner;
 using Xunit;
@@ -78,5 +84,54 @@ public class LookupTests
         Assert.Equal(8, r.Batteries.Count);
         Assert.Equal(new[] { "https://lanmelio.com/b/1?utm_medium=app", null, null, null, "https://shop.lanmelio.com/b?utm_medium=x" },
             r.Batteries.Take(5).Select(b => b.Url));
+    }
+
+    [Fact]
+    public void SearchComesBackWhenAPhonePhotoWithoutANumberReplacesARunningLookup()
+    {
+        string old = AppInfo.SiteBase;
+        // A site that takes the request and never answers: the typed search's lookup keeps running.
+        var site = new TcpListener(IPAddress.Loopback, 0);
+        site.Start();
+        AppInfo.SiteBase = "http://127.0.0.1:" + ((IPEndPoint)site.LocalEndpoint).Port;
+        string log = Path.GetTempFileName();
+        AppInfo.Init("LanmeLio Battery Label Scanner", "label", "1.0");
+        try
+        {
+            using (var window = new MainWindow(new[] { "--phone", "--phone-bind", "127.0.0.1", "--search", "L17M3PB1", "--test-out", log }))
+            {
+                window.Show();
+                Func<string, string> line = word => File.ReadAllLines(log).FirstOrDefault(l => l.Split(' ')[1] == word);
+                WaitFor(() => line("phone-url") != null);
+                using (var blank = new Bitmap(40, 30))
+                using (var jpeg = new MemoryStream())
+                using (var phone = new WebClient())
+                {
+                    blank.Save(jpeg, ImageFormat.Jpeg);
+                    phone.Headers[HttpRequestHeader.ContentType] = "image/jpeg";
+                    phone.UploadData(line("phone-url").Split(' ')[2], jpeg.ToArray());
+                }
+                WaitFor(() => line("scan") != null);
+                Application.DoEvents();
+                Assert.Contains("pn=-", line("scan"));
+                Assert.True(All(window).OfType<LabelCard>().Single().Controls.OfType<FlatButton>().Single().Enabled);
+                window.Close();
+            }
+        }
+        finally
+        {
+            AppInfo.SiteBase = old;
+            site.Stop();
+            File.Delete(log);
+        }
+    }
+
+    private static IEnumerable<Control> All(Control root) =>
+        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
+
+    private static void WaitFor(Func<bool> done)
+    {
+        for (var until = DateTime.Now.AddSeconds(30); !done() && DateTime.Now < until; Thread.Sleep(20))
+            Application.DoEvents();
     }
 }
