@@ -1,4 +1,5 @@
 using System;
+using LanmeLio.Kit;
 
 namespace LanmeLio.LabelScanner
 {
@@ -8,7 +9,7 @@ namespace LanmeLio.LabelScanner
     /// </summary>
     internal static class SelfTest
     {
-        public static bool Handles(string[] args) { return Array.Exists(args, a => string.Equals(a, "--self-test", StringComparison.OrdinalIgnoreCase)); }
+        public static bool Handles(string[] args) { return KitProgram.HasFlag(args, "--self-test"); }
 
         /// <summary>
         /// Exit code 0 when all three samples read right, 1 when any reads wrong, 2 when there is

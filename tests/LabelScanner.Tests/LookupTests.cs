@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
@@ -114,7 +113,7 @@ public class LookupTests
                 WaitFor(() => line("scan") != null);
                 Application.DoEvents();
                 Assert.Contains("pn=-", line("scan"));
-                Assert.True(All(window).OfType<LabelCard>().Single().Controls.OfType<FlatButton>().Single().Enabled);
+                Assert.True(StartTests.All(window).OfType<LabelCard>().Single().Controls.OfType<FlatButton>().Single().Enabled);
                 window.Close();
             }
         }
@@ -125,9 +124,6 @@ public class LookupTests
             File.Delete(log);
         }
     }
-
-    private static IEnumerable<Control> All(Control root) =>
-        root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
 
     private static void WaitFor(Func<bool> done)
     {

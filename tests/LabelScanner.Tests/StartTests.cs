@@ -35,7 +35,7 @@ public class StartTests
         Assert.False(KitProgram.HasFlag(args, "--offline"));
     }
 
-    private static IEnumerable<Control> All(Control root)
+    internal static IEnumerable<Control> All(Control root)
     {
         foreach (Control c in root.Controls)
         {
