@@ -95,14 +95,14 @@ namespace LanmeLio.LabelScanner
             // Bundled sample data is loaded before any lookup can run.
             LabelLookup.Bundled = DemoLabels.LoadBundled();
 
-            this.AddHeaderButton("Open photo", "\uE8E5", ButtonKind.Secondary,
+            this.AddHeaderButton("Open photo", MoreGlyphs.OpenFile, ButtonKind.Secondary,
                 "Open a photo of a battery label (Ctrl+O)", this.OpenFile);
-            this.AddHeaderButton("From phone", "\uE8EA", ButtonKind.Secondary,
+            this.AddHeaderButton("From phone", MoreGlyphs.Phone, ButtonKind.Secondary,
                 "Take the photo with your phone: scan a QR code, the photo arrives over Wi-Fi", this.OpenPhone);
-            this.copyButton = this.AddHeaderButton("Copy details", "\uE8C8", ButtonKind.Secondary,
+            this.copyButton = this.AddHeaderButton("Copy details", Glyphs.Copy, ButtonKind.Secondary,
                 "Copy the battery details as text (Ctrl+Shift+C)", this.CopyDetails);
             this.copyButton.Visible = false;
-            this.AddHeaderButton("Sample", "\uE768", ButtonKind.Secondary,
+            this.AddHeaderButton("Sample", Glyphs.Play, ButtonKind.Secondary,
                 "Scan a sample label drawn by the app", this.NextSample);
             this.AddStandardButtons("/apps/battery-label-scanner");
 
@@ -831,22 +831,22 @@ namespace LanmeLio.LabelScanner
                         var o = new Item(Tone.Neutral,
                             Fmt.Plural(more, "more battery", "more batteries") + " for this part number",
                             string.Join(", ", r.Batteries.Skip(shown).Select(b => b.PartNumber).Where(p => p != null).Distinct().ToArray()))
-                            { Glyph = "\uE70D" };
+                            { Glyph = MoreGlyphs.ChevronDown };
                         // Re-fills the list with every battery, then lays the cards out again.
                         // showAllMatches is reset by the next LookupDone.
-                        o.WithAction("Show all", "\uE70D", () => { this.showAllMatches = true; this.FillMatches(); this.Relayout(); });
+                        o.WithAction("Show all", MoreGlyphs.ChevronDown, () => { this.showAllMatches = true; this.FillMatches(); this.Relayout(); });
                         items.Add(o);
                     }
                     if (r.Batteries.Count == 0)
                         items.Add(new Item(Tone.Info, lo.MatchedPn + " is known on lanmelio.com",
-                            "The site knows this part number but lists no battery for it yet.") { Glyph = "\uE721" });
+                            "The site knows this part number but lists no battery for it yet.") { Glyph = MoreGlyphs.Search });
                     // Link preference: the site's part page, then its search page, then a link
                     // built from the matched number and the label specs.
                     var open = r.PartUrl ?? r.SearchUrl ?? this.BatteryLink(lo.MatchedPn);
                     var more2 = new Item(Tone.Neutral, "All batteries and laptops for " + lo.MatchedPn,
                         "Originals and compatible replacements, the laptop models they fit, and how to check the connector before you buy.")
-                        { Glyph = "\uE774" };
-                    more2.WithAction("Open on lanmelio.com", "\uE774", () => Links.Open(this, open));
+                        { Glyph = Glyphs.Globe };
+                    more2.WithAction("Open on lanmelio.com", Glyphs.Globe, () => Links.Open(this, open));
                     items.Add(more2);
                     if (r.LaptopName != null)
                     {
@@ -873,8 +873,8 @@ namespace LanmeLio.LabelScanner
                         "Check the part number above against the label — photos can mix up 0/O, 1/I, 5/S and 8/B — and search again. The label may also show another number (FRU, SP/N, Model, Type) worth trying."));
                     items.Add(this.SearchItem(q, r));
                     var guide = new Item(Tone.Neutral, "Where is the part number on a battery label?",
-                        "A short guide to P/N, FRU, Model and Type numbers, Wh and mAh.") { Glyph = "\uE8A5" };
-                    guide.WithAction("Read the guide", "\uE774",
+                        "A short guide to P/N, FRU, Model and Type numbers, Wh and mAh.") { Glyph = MoreGlyphs.Document };
+                    guide.WithAction("Read the guide", Glyphs.Globe,
                         () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "battery-label"))));
                     items.Add(guide);
                     break;
@@ -885,15 +885,15 @@ namespace LanmeLio.LabelScanner
                     var retryPn = this.label.PartNumber;
                     // The number in the box is captured when the list is filled; if the box was
                     // empty, the failed query is retried.
-                    bad.WithAction("Try again", "\uE72C", () => this.SearchTyped(retryPn.Length > 0 ? retryPn : q));
+                    bad.WithAction("Try again", Glyphs.Refresh, () => this.SearchTyped(retryPn.Length > 0 ? retryPn : q));
                     items.Add(bad);
                     if (!string.IsNullOrEmpty(q))
                     {
                         var search = new Item(Tone.Neutral, "Search in the browser instead",
                             "Opens lanmelio.com with " + q + (this.scan != null && this.scan.Label.Wh.HasValue
                                 ? " and " + N.Wh(this.scan.Label.Wh.Value) : "") + ".")
-                            { Glyph = "\uE774" };
-                        search.WithAction("Search lanmelio.com", "\uE774", () => Links.Open(this, this.BatteryLink(q)));
+                            { Glyph = Glyphs.Globe };
+                        search.WithAction("Search lanmelio.com", Glyphs.Globe, () => Links.Open(this, this.BatteryLink(q)));
                         items.Add(search);
                     }
                     break;
@@ -908,15 +908,15 @@ namespace LanmeLio.LabelScanner
                             "Batteries around " + N.Wh(lbl.Wh.Value) +
                             (lbl.Volts.HasValue ? " and " + N.Volts(lbl.Volts.Value) : "") +
                             " on lanmelio.com — check the part number before you buy.")
-                            { Glyph = "\uE721" };
+                            { Glyph = MoreGlyphs.Search };
                         var p = SiteLinks.P("wh", SiteLinks.Num(lbl.Wh.Value));
                         if (lbl.MakerHint != null) p["maker"] = lbl.MakerHint;
-                        byWh.WithAction("Search lanmelio.com", "\uE774", () => Links.Open(this, SiteLinks.Go("battery", p)));
+                        byWh.WithAction("Search lanmelio.com", Glyphs.Globe, () => Links.Open(this, SiteLinks.Go("battery", p)));
                         items.Add(byWh);
                     }
                     var guide2 = new Item(Tone.Neutral, "Where is the part number on a battery label?",
-                        "A short guide to P/N, FRU, Model and Type numbers, Wh and mAh.") { Glyph = "\uE8A5" };
-                    guide2.WithAction("Read the guide", "\uE774",
+                        "A short guide to P/N, FRU, Model and Type numbers, Wh and mAh.") { Glyph = MoreGlyphs.Document };
+                    guide2.WithAction("Read the guide", Glyphs.Globe,
                         () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "battery-label"))));
                     items.Add(guide2);
                     break;
@@ -928,15 +928,15 @@ namespace LanmeLio.LabelScanner
         {
             var url = r != null && r.SearchUrl != null ? r.SearchUrl : this.BatteryLink(q);
             var item = new Item(Tone.Neutral, "Search lanmelio.com for " + q,
-                "Full-text search across all batteries, part numbers and laptop models on the site.") { Glyph = "\uE721" };
-            item.WithAction("Search lanmelio.com", "\uE774", () => Links.Open(this, url));
+                "Full-text search across all batteries, part numbers and laptop models on the site.") { Glyph = MoreGlyphs.Search };
+            item.WithAction("Search lanmelio.com", Glyphs.Globe, () => Links.Open(this, url));
             return item;
         }
 
         private Item BatteryItem(FoundBattery b, string matchedPn)
         {
             var l = this.scan != null ? this.scan.Label : null;
-            var item = new Item(Tone.Info, b.Title ?? b.PartNumber, null) { Glyph = "\uE850" };
+            var item = new Item(Tone.Info, b.Title ?? b.PartNumber, null) { Glyph = Glyphs.Battery };
             if (l != null && l.Volts.HasValue && b.VoltageV.HasValue)
             {
                 // dv is an absolute difference in volts; dwh is a relative difference in Wh,
@@ -976,7 +976,7 @@ namespace LanmeLio.LabelScanner
             if (b.Technology != null) item.Chip(b.Technology);
             item.Detail = FitsText(b);
             var url = b.Url ?? this.BatteryLink(b.PartNumber ?? matchedPn ?? "");
-            item.WithAction("See on lanmelio.com", "\uE774", () => Links.Open(this, url));
+            item.WithAction("See on lanmelio.com", Glyphs.Globe, () => Links.Open(this, url));
             return item;
         }
 
@@ -1233,10 +1233,10 @@ namespace LanmeLio.LabelScanner
         {
             return new List<Item>
             {
-                new Item(Tone.Info, "Good light, no glare", "Daylight or a bright room. If the label shines, tilt the battery a little until the reflection is gone.") { Glyph = "\uEA80" },
-                new Item(Tone.Info, "Fill the frame with the label", "Get close enough that the small print is sharp, and tap the screen to focus.") { Glyph = "\uE91B" },
-                new Item(Tone.Info, "Any angle works", "Sideways and upside-down photos are turned automatically; dark labels with white print are fine too.") { Glyph = "\uE72C" },
-                new Item(Tone.Info, "No cable needed", "From phone shows a QR code: scan it, take the photo, and it arrives here over your Wi-Fi.") { Glyph = "\uE8EA" },
+                new Item(Tone.Info, "Good light, no glare", "Daylight or a bright room. If the label shines, tilt the battery a little until the reflection is gone.") { Glyph = MoreGlyphs.Lightbulb },
+                new Item(Tone.Info, "Fill the frame with the label", "Get close enough that the small print is sharp, and tap the screen to focus.") { Glyph = MoreGlyphs.Photo },
+                new Item(Tone.Info, "Any angle works", "Sideways and upside-down photos are turned automatically; dark labels with white print are fine too.") { Glyph = Glyphs.Refresh },
+                new Item(Tone.Info, "No cable needed", "From phone shows a QR code: scan it, take the photo, and it arrives here over your Wi-Fi.") { Glyph = MoreGlyphs.Phone },
             };
         }
 
@@ -1248,20 +1248,20 @@ namespace LanmeLio.LabelScanner
                     "A bulging case, a lifted touchpad or keyboard, a hot or hissing battery or a sweet chemical smell are danger signs. Shut the laptop down, unplug it and keep it away from anything that can burn."),
                 new Item(Tone.Warn, "Don't puncture, bend or heat it",
                     "Never pry a swollen battery out with metal tools. If you're not sure, let a repair shop remove it."),
-                new Item(Tone.Info, "Recycle it properly", "Take old batteries to a battery collection point or an electronics store. Tape over the contacts; never put them in household waste.") { Glyph = "\uE895" },
+                new Item(Tone.Info, "Recycle it properly", "Take old batteries to a battery collection point or an electronics store. Tape over the contacts; never put them in household waste.") { Glyph = MoreGlyphs.Recycle },
                 new Item(Tone.Good, "Match the replacement", "Same part number (or one listed as compatible), same voltage and the same connector. Capacity (Wh) may differ a little."),
             };
         }
 
         private List<Item> NextItems()
         {
-            var analyzer = new Item(Tone.Good, "Check the health of the battery in this laptop", "Battery Analyzer, our free app, shows wear, cycle count and how long the battery really lasts.") { Glyph = "\uE95E" };
-            analyzer.WithAction("Get Battery Analyzer", "\uE896", () => Links.Open(this, AppInfo.StoreUrl(BatteryAnalyzerStoreId)));
+            var analyzer = new Item(Tone.Good, "Check the health of the battery in this laptop", "Battery Analyzer, our free app, shows wear, cycle count and how long the battery really lasts.") { Glyph = MoreGlyphs.Health };
+            analyzer.WithAction("Get Battery Analyzer", Glyphs.Download, () => Links.Open(this, AppInfo.StoreUrl(BatteryAnalyzerStoreId)));
             analyzer.ActionKind = ButtonKind.Primary;
-            var guide = new Item(Tone.Info, "How to read a battery label", "What P/N, FRU, Wh, mAh and codes like 3ICP6/54/90 mean.") { Glyph = "\uE8A5" };
-            guide.WithAction("Read the guide", "\uE774", () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "battery-label"))));
-            var care = new Item(Tone.Info, "Make the new battery last longer", "Simple charging habits that slow down wear.") { Glyph = "\uEA80" };
-            care.WithAction("Battery care tips", "\uE774", () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "battery-life"))));
+            var guide = new Item(Tone.Info, "How to read a battery label", "What P/N, FRU, Wh, mAh and codes like 3ICP6/54/90 mean.") { Glyph = MoreGlyphs.Document };
+            guide.WithAction("Read the guide", Glyphs.Globe, () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "battery-label"))));
+            var care = new Item(Tone.Info, "Make the new battery last longer", "Simple charging habits that slow down wear.") { Glyph = MoreGlyphs.Lightbulb };
+            care.WithAction("Battery care tips", Glyphs.Globe, () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "battery-life"))));
             return new List<Item> { analyzer, guide, care };
         }
 

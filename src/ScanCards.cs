@@ -22,10 +22,10 @@ namespace LanmeLio.LabelScanner
         public StartCard(LanmeLio.Kit.Theme t, Action onOpen, Action onPhone, Action onPaste, Action onSample)
             : base(t)
         {
-            open = Make("Open photo", LanmeLio.Kit.ButtonKind.Primary, "\uE8E5", onOpen);
-            phone = Make("From phone", LanmeLio.Kit.ButtonKind.Secondary, "\uE8EA", onPhone);
-            paste = Make("Paste", LanmeLio.Kit.ButtonKind.Secondary, "\uE77F", onPaste);
-            sample = Make("Show a sample", LanmeLio.Kit.ButtonKind.Link, "\uE768", onSample);
+            open = Make("Open photo", LanmeLio.Kit.ButtonKind.Primary, MoreGlyphs.OpenFile, onOpen);
+            phone = Make("From phone", LanmeLio.Kit.ButtonKind.Secondary, MoreGlyphs.Phone, onPhone);
+            paste = Make("Paste", LanmeLio.Kit.ButtonKind.Secondary, MoreGlyphs.Paste, onPaste);
+            sample = Make("Show a sample", LanmeLio.Kit.ButtonKind.Link, LanmeLio.Kit.Glyphs.Play, onSample);
         }
 
         private LanmeLio.Kit.FlatButton Make(string text, LanmeLio.Kit.ButtonKind kind, string glyph, Action a)
@@ -137,8 +137,8 @@ namespace LanmeLio.LabelScanner
             var cam = IconFonts.Get(T, 30);
             if (cam != null)
             {
-                var sz = LanmeLio.Kit.Ui.Measure("\uE91B", cam);
-                LanmeLio.Kit.Ui.TextAt(g, "\uE91B", cam,
+                var sz = LanmeLio.Kit.Ui.Measure(MoreGlyphs.Photo, cam);
+                LanmeLio.Kit.Ui.TextAt(g, MoreGlyphs.Photo, cam,
                     highlight ? Color.White : LanmeLio.Kit.Palette.GreenDark,
                     (int)(Width / 2f - sz.Width / 2f), (int)(y + r - sz.Height / 2f + T.F(1)));
             }
@@ -371,7 +371,7 @@ namespace LanmeLio.LabelScanner
             box.HandleCreated += delegate { SendMessage(box.Handle, EM_SETCUEBANNER, (IntPtr)1, "Type the part number from the label"); };
             Controls.Add(box);
 
-            search = new LanmeLio.Kit.FlatButton(t, "Search again", LanmeLio.Kit.ButtonKind.Primary, "\uE721");
+            search = new LanmeLio.Kit.FlatButton(t, "Search again", LanmeLio.Kit.ButtonKind.Primary, MoreGlyphs.Search);
             search.Click += delegate { if (onSearch != null) onSearch(box.Text); };
             AddButton(search);
             // The same callback is kept for the "also on the label" links, which are rebuilt in
@@ -580,7 +580,7 @@ namespace LanmeLio.LabelScanner
             using (var divider = new Pen(LanmeLio.Kit.Palette.Track, 1))
                 g.DrawLine(divider, Pad, y, Width - Pad, y);
             y += T.S(5);
-            if (T.Icons != null) LanmeLio.Kit.Ui.TextAt(g, "\uE72E", T.Icons, LanmeLio.Kit.Palette.Green, Pad, y + T.S(2));
+            if (T.Icons != null) LanmeLio.Kit.Ui.TextAt(g, MoreGlyphs.Lock, T.Icons, LanmeLio.Kit.Palette.Green, Pad, y + T.S(2));
             int ph = PrivacyHeight(inner);
             LanmeLio.Kit.Ui.Wrapped(g, Privacy, T.Small, LanmeLio.Kit.Palette.Muted, new Rectangle(Pad + T.S(24), y, inner - T.S(24), ph));
         }

@@ -21,7 +21,7 @@ namespace LanmeLio.LabelScanner
         public TextCard(Theme t) : base(t)
         {
             Title = "Recognized text";
-            toggle = new FlatButton(t, "Show text", ButtonKind.Secondary, "\uE70D");
+            toggle = new FlatButton(t, "Show text", ButtonKind.Secondary, MoreGlyphs.ChevronDown);
             toggle.Compact = true;
             toggle.Click += delegate { SetExpanded(!expanded); };
             AddButton(toggle);
@@ -55,7 +55,7 @@ namespace LanmeLio.LabelScanner
 
         private void UpdateToggle()
         {
-            toggle.Glyph = expanded ? "\uE70E" : "\uE70D";
+            toggle.Glyph = expanded ? MoreGlyphs.ChevronUp : MoreGlyphs.ChevronDown;
             toggle.SetText(expanded ? "Hide text" : "Show text");
             // With no lines there is nothing to show, so the toggle is hidden whatever expanded
             // says.
