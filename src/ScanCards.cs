@@ -4,11 +4,12 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows.Forms;
+using LanmeLio.Kit;
 
 namespace LanmeLio.LabelScanner
 {
     /// <summary>The start screen – one dashed drop zone that invites a photo.</summary>
-    internal sealed class StartCard : LanmeLio.Kit.CardBase
+    internal sealed class StartCard : CardBase
     {
         private const string Heading = "Drop a photo of the battery label here";
         private const string Sub =
@@ -16,21 +17,21 @@ namespace LanmeLio.LabelScanner
         private const string Formats =
             "JPG, PNG, BMP, GIF, TIFF, WebP, and HEIC if Windows can open it. The photo stays on this PC.";
 
-        private readonly LanmeLio.Kit.FlatButton open, phone, paste, sample;
+        private readonly FlatButton open, phone, paste, sample;
         private bool highlight;
 
-        public StartCard(LanmeLio.Kit.Theme t, Action onOpen, Action onPhone, Action onPaste, Action onSample)
+        public StartCard(Theme t, Action onOpen, Action onPhone, Action onPaste, Action onSample)
             : base(t)
         {
-            open = Make("Open photo", LanmeLio.Kit.ButtonKind.Primary, MoreGlyphs.OpenFile, onOpen);
-            phone = Make("From phone", LanmeLio.Kit.ButtonKind.Secondary, MoreGlyphs.Phone, onPhone);
-            paste = Make("Paste", LanmeLio.Kit.ButtonKind.Secondary, MoreGlyphs.Paste, onPaste);
-            sample = Make("Show a sample", LanmeLio.Kit.ButtonKind.Link, LanmeLio.Kit.Glyphs.Play, onSample);
+            open = Make("Open photo", ButtonKind.Primary, MoreGlyphs.OpenFile, onOpen);
+            phone = Make("From phone", ButtonKind.Secondary, MoreGlyphs.Phone, onPhone);
+            paste = Make("Paste", ButtonKind.Secondary, MoreGlyphs.Paste, onPaste);
+            sample = Make("Show a sample", ButtonKind.Link, Glyphs.Play, onSample);
         }
 
-        private LanmeLio.Kit.FlatButton Make(string text, LanmeLio.Kit.ButtonKind kind, string glyph, Action a)
+        private FlatButton Make(string text, ButtonKind kind, string glyph, Action a)
         {
-            var b = new LanmeLio.Kit.FlatButton(T, text, kind, glyph);
+            var b = new FlatButton(T, text, kind, glyph);
             b.Click += delegate { if (a != null) a(); };
             AddButton(b);
             return b;
@@ -68,10 +69,10 @@ namespace LanmeLio.LabelScanner
             // This sum must match the offsets in LayoutChildren and PaintContent step for step.
             // T.S(64) is the camera circle, whose radius is T.F(32).
             return Pad + T.S(28) + T.S(64) + T.S(16)
-                + LanmeLio.Kit.Ui.WrappedHeight(Heading, T.AppTitle, tw)
-                + T.S(6) + LanmeLio.Kit.Ui.WrappedHeight(Sub, T.Body, tw)
+                + Ui.WrappedHeight(Heading, T.AppTitle, tw)
+                + T.S(6) + Ui.WrappedHeight(Sub, T.Body, tw)
                 + T.S(20) + open.Height + (TwoRows(width) ? open.Height + T.S(8) : 0)
-                + T.S(16) + LanmeLio.Kit.Ui.WrappedHeight(Formats, T.Small, tw)
+                + T.S(16) + Ui.WrappedHeight(Formats, T.Small, tw)
                 + T.S(28) + Pad;
         }
 
@@ -85,12 +86,12 @@ namespace LanmeLio.LabelScanner
                 b.SetTheme(T);
                 // Button backgrounds match the zone fill so they sit on the band without a visible
                 // box.
-                b.BackColor = highlight ? LanmeLio.Kit.Palette.GreenSoft : ZoneColor;
+                b.BackColor = highlight ? Palette.GreenSoft : ZoneColor;
             }
             int tw = TextWidth(Width);
             int y = Pad + T.S(28) + T.S(64) + T.S(16)
-                + LanmeLio.Kit.Ui.WrappedHeight(Heading, T.AppTitle, tw)
-                + T.S(6) + LanmeLio.Kit.Ui.WrappedHeight(Sub, T.Body, tw) + T.S(20);
+                + Ui.WrappedHeight(Heading, T.AppTitle, tw)
+                + T.S(6) + Ui.WrappedHeight(Sub, T.Body, tw) + T.S(20);
             if (!TwoRows(Width))
             {
                 int x = (Width - ButtonsWidth) / 2;
@@ -117,10 +118,10 @@ namespace LanmeLio.LabelScanner
             // The half-pixel offset and the one-pixel shrink put the stroke on pixel centres, so
             // the dashed border stays crisp.
             var band = new RectangleF(Pad + 0.5f, Pad + 0.5f, Width - Pad * 2 - 1, Height - Pad * 2 - 1);
-            LanmeLio.Kit.Ui.Fill(g, highlight ? LanmeLio.Kit.Palette.GreenSoft : ZoneColor, band, T.F(12));
-            using (var pen = new Pen(highlight ? LanmeLio.Kit.Palette.Green : LanmeLio.Kit.Palette.Line(LanmeLio.Kit.Tone.Info),
+            Ui.Fill(g, highlight ? Palette.GreenSoft : ZoneColor, band, T.F(12));
+            using (var pen = new Pen(highlight ? Palette.Green : Palette.Line(Tone.Info),
                                      Math.Max(1.2f, T.F(1.6))))
-            using (var p = LanmeLio.Kit.Ui.Rounded(band, T.F(12)))
+            using (var p = Ui.Rounded(band, T.F(12)))
             {
                 pen.DashStyle = DashStyle.Dash;
                 g.DrawPath(pen, p);
@@ -132,30 +133,30 @@ namespace LanmeLio.LabelScanner
 
             // A camera dot draws the eye before any label is read.
             float r = T.F(32);
-            LanmeLio.Kit.Ui.Dot(g, highlight ? LanmeLio.Kit.Palette.Green : LanmeLio.Kit.Palette.GreenSoft,
+            Ui.Dot(g, highlight ? Palette.Green : Palette.GreenSoft,
                                Width / 2f, y + r, r);
             var cam = IconFonts.Get(T, 30);
             if (cam != null)
             {
-                var sz = LanmeLio.Kit.Ui.Measure(MoreGlyphs.Photo, cam);
-                LanmeLio.Kit.Ui.TextAt(g, MoreGlyphs.Photo, cam,
-                    highlight ? Color.White : LanmeLio.Kit.Palette.GreenDark,
+                var sz = Ui.Measure(MoreGlyphs.Photo, cam);
+                Ui.TextAt(g, MoreGlyphs.Photo, cam,
+                    highlight ? Color.White : Palette.GreenDark,
                     (int)(Width / 2f - sz.Width / 2f), (int)(y + r - sz.Height / 2f + T.F(1)));
             }
             y += T.S(64) + T.S(16);
 
-            int hh = LanmeLio.Kit.Ui.WrappedHeight(Heading, T.AppTitle, tw);
-            LanmeLio.Kit.Ui.Text(g, Heading, T.AppTitle, LanmeLio.Kit.Palette.Text,
+            int hh = Ui.WrappedHeight(Heading, T.AppTitle, tw);
+            Ui.Text(g, Heading, T.AppTitle, Palette.Text,
                 new Rectangle(x, y, tw, hh), TextFormatFlags.HorizontalCenter | TextFormatFlags.WordBreak);
             y += hh + T.S(6);
-            int sh = LanmeLio.Kit.Ui.WrappedHeight(Sub, T.Body, tw);
-            LanmeLio.Kit.Ui.Text(g, Sub, T.Body, LanmeLio.Kit.Palette.Muted, new Rectangle(x, y, tw, sh),
+            int sh = Ui.WrappedHeight(Sub, T.Body, tw);
+            Ui.Text(g, Sub, T.Body, Palette.Muted, new Rectangle(x, y, tw, sh),
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
             // This step skips over the button rows, which are child controls, using the same
             // one-or-two-row rule as the layout.
             y += sh + T.S(20) + open.Height + (TwoRows(Width) ? open.Height + T.S(8) : 0) + T.S(16);
-            int fh = LanmeLio.Kit.Ui.WrappedHeight(Formats, T.Small, tw);
-            LanmeLio.Kit.Ui.Text(g, Formats, T.Small, LanmeLio.Kit.Palette.Faint, new Rectangle(x, y, tw, fh),
+            int fh = Ui.WrappedHeight(Formats, T.Small, tw);
+            Ui.Text(g, Formats, T.Small, Palette.Faint, new Rectangle(x, y, tw, fh),
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.TextBoxControl | TextFormatFlags.WordBreak);
         }
 
@@ -163,7 +164,7 @@ namespace LanmeLio.LabelScanner
     }
 
     /// <summary>The captured photo with the recognised words outlined.</summary>
-    internal sealed class PhotoCard : LanmeLio.Kit.CardBase
+    internal sealed class PhotoCard : CardBase
     {
         private Bitmap image;
         private float scale = 1f;
@@ -172,7 +173,7 @@ namespace LanmeLio.LabelScanner
         private HashSet<OcrWordBox> volts = new HashSet<OcrWordBox>();
         private HashSet<OcrWordBox> capacity = new HashSet<OcrWordBox>();
 
-        public PhotoCard(LanmeLio.Kit.Theme t) : base(t)
+        public PhotoCard(Theme t) : base(t)
         {
             Title = "Photo";
             Span = 6;
@@ -224,17 +225,17 @@ namespace LanmeLio.LabelScanner
         public override int MeasureHeight(int width)
         {
             return Pad + TitleHeight + ImageHeight(width)
-                 + (ShowLegend ? T.S(12) + LanmeLio.Kit.Ui.ChipHeight(T) : 0) + Pad;
+                 + (ShowLegend ? T.S(12) + Ui.ChipHeight(T) : 0) + Pad;
         }
 
         protected override void PaintContent(Graphics g)
         {
             var area = ContentRect;
-            int legend = ShowLegend ? T.S(12) + LanmeLio.Kit.Ui.ChipHeight(T) : 0;
+            int legend = ShowLegend ? T.S(12) + Ui.ChipHeight(T) : 0;
             // Grow to fill the area beside it when the card is taller than the photo needs.
             int imgH = Math.Max(ImageHeight(Width), Height - Pad * 2 - TitleHeight - legend);
             var dest = new RectangleF(area.Left, area.Top, area.Width, imgH);
-            LanmeLio.Kit.Ui.Fill(g, Color.FromArgb(27, 30, 37), dest, T.F(10));
+            Ui.Fill(g, Color.FromArgb(27, 30, 37), dest, T.F(10));
 
             if (image == null) return;
             // The smaller factor fits the whole photo inside and keeps its aspect. For example, a
@@ -247,7 +248,7 @@ namespace LanmeLio.LabelScanner
             // Save and Restore undo the clip and interpolation, so the legend below is not cut off
             // by the rounded clip.
             var st = g.Save();
-            using (var clip = LanmeLio.Kit.Ui.Rounded(dest, T.F(10)))
+            using (var clip = Ui.Rounded(dest, T.F(10)))
             {
                 g.SetClip(clip);
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
@@ -273,9 +274,9 @@ namespace LanmeLio.LabelScanner
                     }
                 // Part number is drawn last so its frame stays on top where boxes overlap. A word
                 // in several sets is framed once per set.
-                Highlight(g, volts, target, k, LanmeLio.Kit.Palette.Indigo);
-                Highlight(g, capacity, target, k, LanmeLio.Kit.Palette.Amber);
-                Highlight(g, pn, target, k, LanmeLio.Kit.Palette.Green);
+                Highlight(g, volts, target, k, Palette.Indigo);
+                Highlight(g, capacity, target, k, Palette.Amber);
+                Highlight(g, pn, target, k, Palette.Green);
             }
             g.Restore(st);
 
@@ -284,10 +285,10 @@ namespace LanmeLio.LabelScanner
             {
                 int ly = area.Top + imgH + T.S(12);
                 int lx = area.Left;
-                lx += LanmeLio.Kit.Ui.Chip(g, T, "Part number", Color.White, LanmeLio.Kit.Palette.Green, lx, ly) + T.S(6);
-                lx += LanmeLio.Kit.Ui.Chip(g, T, "Voltage", Color.White, LanmeLio.Kit.Palette.Indigo, lx, ly) + T.S(6);
-                lx += LanmeLio.Kit.Ui.Chip(g, T, "Capacity", Color.White, LanmeLio.Kit.Palette.Amber, lx, ly) + T.S(6);
-                LanmeLio.Kit.Ui.Chip(g, T, "Other text", LanmeLio.Kit.Palette.Muted, LanmeLio.Kit.Palette.GreySoft, lx, ly);
+                lx += Ui.Chip(g, T, "Part number", Color.White, Palette.Green, lx, ly) + T.S(6);
+                lx += Ui.Chip(g, T, "Voltage", Color.White, Palette.Indigo, lx, ly) + T.S(6);
+                lx += Ui.Chip(g, T, "Capacity", Color.White, Palette.Amber, lx, ly) + T.S(6);
+                Ui.Chip(g, T, "Other text", Palette.Muted, Palette.GreySoft, lx, ly);
             }
         }
 
@@ -323,21 +324,21 @@ namespace LanmeLio.LabelScanner
     }
 
     /// <summary>The part number read from the label, which the user can correct.</summary>
-    internal sealed class LabelCard : LanmeLio.Kit.CardBase
+    internal sealed class LabelCard : CardBase
     {
         private const string Privacy =
             "Only the part number and capacity are sent to lanmelio.com to find matches. The photo stays on this PC.";
 
         private readonly TextBox box;
-        private readonly LanmeLio.Kit.FlatButton search;
+        private readonly FlatButton search;
         private Font boxFont;
         private string note;
         private string source;
-        private LanmeLio.Kit.Tone noteTone;
-        private readonly List<LanmeLio.Kit.FlatButton> others = new List<LanmeLio.Kit.FlatButton>();
-        private readonly List<LanmeLio.Kit.KvRow> rows = new List<LanmeLio.Kit.KvRow>();
+        private Tone noteTone;
+        private readonly List<FlatButton> others = new List<FlatButton>();
+        private readonly List<KvRow> rows = new List<KvRow>();
 
-        public LabelCard(LanmeLio.Kit.Theme t, Action<string> onSearch) : base(t)
+        public LabelCard(Theme t, Action<string> onSearch) : base(t)
         {
             Title = "Battery on the label";
             Span = 6;
@@ -346,7 +347,7 @@ namespace LanmeLio.LabelScanner
             {
                 BorderStyle = BorderStyle.None,
                 BackColor = Color.White,
-                ForeColor = LanmeLio.Kit.Palette.Text,
+                ForeColor = Palette.Text,
                 MaxLength = 40,
                 AccessibleName = "Part number",
             };
@@ -371,7 +372,7 @@ namespace LanmeLio.LabelScanner
             box.HandleCreated += delegate { SendMessage(box.Handle, EM_SETCUEBANNER, (IntPtr)1, "Type the part number from the label"); };
             Controls.Add(box);
 
-            search = new LanmeLio.Kit.FlatButton(t, "Search again", LanmeLio.Kit.ButtonKind.Primary, MoreGlyphs.Search);
+            search = new FlatButton(t, "Search again", ButtonKind.Primary, MoreGlyphs.Search);
             search.Click += delegate { if (onSearch != null) onSearch(box.Text); };
             AddButton(search);
             // The same callback is kept for the "also on the label" links, which are rebuilt in
@@ -403,8 +404,8 @@ namespace LanmeLio.LabelScanner
 
         public void FocusBox() { box.Focus(); box.SelectAll(); }
 
-        public void Set(string newSource, string newNote, LanmeLio.Kit.Tone tone,
-                        IEnumerable<string> otherNumbers, IEnumerable<LanmeLio.Kit.KvRow> list)
+        public void Set(string newSource, string newNote, Tone tone,
+                        IEnumerable<string> otherNumbers, IEnumerable<KvRow> list)
         {
             source = newSource;
             note = newNote;
@@ -415,7 +416,7 @@ namespace LanmeLio.LabelScanner
             others.Clear();
             foreach (var part in (otherNumbers ?? Enumerable.Empty<string>()).Take(3))
             {
-                var link = new LanmeLio.Kit.FlatButton(T, part, LanmeLio.Kit.ButtonKind.Link, null) { Compact = true };
+                var link = new FlatButton(T, part, ButtonKind.Link, null) { Compact = true };
                 string captured = part;
                 // The link first puts its number in the box, so the box shows what was searched.
                 link.Click += delegate { PartNumber = captured; if (OtherSearch != null) OtherSearch(captured); };
@@ -428,7 +429,7 @@ namespace LanmeLio.LabelScanner
             Invalidate();
         }
 
-        public void SetNote(string newNote, LanmeLio.Kit.Tone tone)
+        public void SetNote(string newNote, Tone tone)
         {
             note = newNote;
             noteTone = tone;
@@ -455,36 +456,36 @@ namespace LanmeLio.LabelScanner
         /// "Ag" covers both ascender and descender height. 18 px is padding inside the painted
         /// frame.
         /// </summary>
-        private int BoxHeight { get { return LanmeLio.Kit.Ui.Measure("Ag", BoxFont).Height + T.S(18); } }
+        private int BoxHeight { get { return Ui.Measure("Ag", BoxFont).Height + T.S(18); } }
         private int OthersHeight { get { return others.Count > 0 ? others[0].Height + T.S(2) : 0; } }
 
         private int LabelWidth
         {
             // The label column is the widest label plus 18, but at least 90 scaled px.
-            get { return Math.Max(T.S(90), rows.Count == 0 ? 0 : rows.Max(r => LanmeLio.Kit.Ui.Measure(r.Label, T.Body).Width) + T.S(18)); }
+            get { return Math.Max(T.S(90), rows.Count == 0 ? 0 : rows.Max(r => Ui.Measure(r.Label, T.Body).Width) + T.S(18)); }
         }
 
-        private int RowHeight(LanmeLio.Kit.KvRow r, int inner)
+        private int RowHeight(KvRow r, int inner)
         {
-            return LanmeLio.Kit.Ui.WrappedHeight(r.Value, T.BodyBold, inner - LabelWidth) + T.S(10);
+            return Ui.WrappedHeight(r.Value, T.BodyBold, inner - LabelWidth) + T.S(10);
         }
 
         private int NoteHeight(int inner)
         {
-            return string.IsNullOrEmpty(note) ? 0 : LanmeLio.Kit.Ui.WrappedHeight(note, T.Small, inner) + T.S(6);
+            return string.IsNullOrEmpty(note) ? 0 : Ui.WrappedHeight(note, T.Small, inner) + T.S(6);
         }
 
         /// <summary>
         /// The privacy text is indented 24 px to leave room for the shield glyph.
         /// </summary>
-        private int PrivacyHeight(int inner) { return LanmeLio.Kit.Ui.WrappedHeight(Privacy, T.Small, inner - T.S(24)); }
+        private int PrivacyHeight(int inner) { return Ui.WrappedHeight(Privacy, T.Small, inner - T.S(24)); }
 
         public override int MeasureHeight(int width)
         {
             // Measuring floors the inner width at 120 scaled px. Layout and painting use Width
             // minus the pads as it is.
             int inner = Math.Max(T.S(120), width - Pad * 2);
-            int h = Pad + TitleHeight + LanmeLio.Kit.Ui.Measure("A", T.Label).Height + T.S(6) + BoxHeight + T.S(8)
+            int h = Pad + TitleHeight + Ui.Measure("A", T.Label).Height + T.S(6) + BoxHeight + T.S(8)
                     + NoteHeight(inner) + OthersHeight + T.S(10);
             foreach (var r in rows) h += RowHeight(r, inner);
             return h + T.S(10) + PrivacyHeight(inner) + Pad;
@@ -494,7 +495,7 @@ namespace LanmeLio.LabelScanner
         {
             get
             {
-                int y = Pad + TitleHeight + LanmeLio.Kit.Ui.Measure("A", T.Label).Height + T.S(6);
+                int y = Pad + TitleHeight + Ui.Measure("A", T.Label).Height + T.S(6);
                 // This leaves room for the search button plus a 10 px gap. The box is never
                 // narrower than 80 scaled px.
                 return new Rectangle(Pad, y, Math.Max(T.S(80), Width - Pad * 2 - search.Width - T.S(10)), BoxHeight);
@@ -520,7 +521,7 @@ namespace LanmeLio.LabelScanner
 
             int inner = Width - Pad * 2;
             int y = b.Bottom + T.S(8) + NoteHeight(inner);
-            int x = Pad + LanmeLio.Kit.Ui.Measure("Also on the label:", T.Small).Width + T.S(4);
+            int x = Pad + Ui.Measure("Also on the label:", T.Small).Width + T.S(4);
             foreach (var o in others)
             {
                 o.SetTheme(T);
@@ -534,30 +535,30 @@ namespace LanmeLio.LabelScanner
         {
             int inner = Width - Pad * 2;
             int y = Pad + TitleHeight;
-            LanmeLio.Kit.Ui.TextAt(g, "PART NUMBER", T.Label, LanmeLio.Kit.Palette.Muted, Pad, y);
+            Ui.TextAt(g, "PART NUMBER", T.Label, Palette.Muted, Pad, y);
             if (!string.IsNullOrEmpty(source))
-                LanmeLio.Kit.Ui.TextAt(g, source, T.Small, LanmeLio.Kit.Palette.Faint,
-                    Pad + LanmeLio.Kit.Ui.Measure("PART NUMBER", T.Label).Width + T.S(10), y - T.S(1));
+                Ui.TextAt(g, source, T.Small, Palette.Faint,
+                    Pad + Ui.Measure("PART NUMBER", T.Label).Width + T.S(10), y - T.S(1));
 
             var b = BoxRect;
             var fr = new RectangleF(b.X + 0.5f, b.Y + 0.5f, b.Width - 1, b.Height - 1);
-            LanmeLio.Kit.Ui.Fill(g, Color.White, fr, T.F(8));
-            LanmeLio.Kit.Ui.Stroke(g, box.Focused ? LanmeLio.Kit.Palette.Indigo : LanmeLio.Kit.Palette.Border,
+            Ui.Fill(g, Color.White, fr, T.F(8));
+            Ui.Stroke(g, box.Focused ? Palette.Indigo : Palette.Border,
                 box.Focused ? Math.Max(1.5f, T.F(1.6)) : 1f, fr, T.F(8));
 
             y = b.Bottom + T.S(8);
             if (!string.IsNullOrEmpty(note))
             {
-                int nh = LanmeLio.Kit.Ui.WrappedHeight(note, T.Small, inner);
+                int nh = Ui.WrappedHeight(note, T.Small, inner);
                 // Neutral notes use the muted text colour instead of an ink tone.
-                LanmeLio.Kit.Ui.Wrapped(g, note, T.Small, noteTone == LanmeLio.Kit.Tone.Neutral ? LanmeLio.Kit.Palette.Muted : LanmeLio.Kit.Palette.Ink(noteTone),
+                Ui.Wrapped(g, note, T.Small, noteTone == Tone.Neutral ? Palette.Muted : Palette.Ink(noteTone),
                     new Rectangle(Pad, y, inner, nh));
                 y += nh + T.S(6);
             }
             if (others.Count > 0)
             {
-                LanmeLio.Kit.Ui.TextAt(g, "Also on the label:", T.Small, LanmeLio.Kit.Palette.Muted,
-                    Pad, y + (others[0].Height - LanmeLio.Kit.Ui.Measure("A", T.Small).Height) / 2);
+                Ui.TextAt(g, "Also on the label:", T.Small, Palette.Muted,
+                    Pad, y + (others[0].Height - Ui.Measure("A", T.Small).Height) / 2);
                 y += OthersHeight;
             }
             y += T.S(10);
@@ -566,23 +567,23 @@ namespace LanmeLio.LabelScanner
             foreach (var r in rows)
             {
                 int rh = RowHeight(r, inner);
-                using (var divider = new Pen(LanmeLio.Kit.Palette.Track, 1))
+                using (var divider = new Pen(Palette.Track, 1))
                     g.DrawLine(divider, Pad, y - T.S(5), Width - Pad, y - T.S(5));
-                LanmeLio.Kit.Ui.Wrapped(g, r.Label, T.Body, LanmeLio.Kit.Palette.Muted, new Rectangle(Pad, y, labelW - T.S(10), rh));
-                var c = r.Tone == LanmeLio.Kit.Tone.Neutral ? LanmeLio.Kit.Palette.Text : LanmeLio.Kit.Palette.Ink(r.Tone);
-                LanmeLio.Kit.Ui.Wrapped(g, r.Value, T.BodyBold, c, new Rectangle(Pad + labelW, y, inner - labelW, rh));
+                Ui.Wrapped(g, r.Label, T.Body, Palette.Muted, new Rectangle(Pad, y, labelW - T.S(10), rh));
+                var c = r.Tone == Tone.Neutral ? Palette.Text : Palette.Ink(r.Tone);
+                Ui.Wrapped(g, r.Value, T.BodyBold, c, new Rectangle(Pad + labelW, y, inner - labelW, rh));
                 y += rh;
             }
 
             // The net gap is 10 px, matching MeasureHeight, with the closing divider drawn halfway
             // through it.
             y += T.S(10) - T.S(5);
-            using (var divider = new Pen(LanmeLio.Kit.Palette.Track, 1))
+            using (var divider = new Pen(Palette.Track, 1))
                 g.DrawLine(divider, Pad, y, Width - Pad, y);
             y += T.S(5);
-            if (T.Icons != null) LanmeLio.Kit.Ui.TextAt(g, MoreGlyphs.Lock, T.Icons, LanmeLio.Kit.Palette.Green, Pad, y + T.S(2));
+            if (T.Icons != null) Ui.TextAt(g, MoreGlyphs.Lock, T.Icons, Palette.Green, Pad, y + T.S(2));
             int ph = PrivacyHeight(inner);
-            LanmeLio.Kit.Ui.Wrapped(g, Privacy, T.Small, LanmeLio.Kit.Palette.Muted, new Rectangle(Pad + T.S(24), y, inner - T.S(24), ph));
+            Ui.Wrapped(g, Privacy, T.Small, Palette.Muted, new Rectangle(Pad + T.S(24), y, inner - T.S(24), ph));
         }
 
         protected override void Dispose(bool disposing)
