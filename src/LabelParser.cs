@@ -508,8 +508,8 @@ namespace LanmeLio.LabelScanner
         static void Add(Dictionary<string, PnCandidate> cands, string raw, string source, IEnumerable<OcrWordBox> words, double medianH)
         {
             string maker;
-            bool mirrored;
-            List<string> reads = PartNumbers.Readings(raw, 6, out maker, out mirrored);
+            bool known;
+            List<string> reads = PartNumbers.Readings(raw, 6, out maker, out known);
             if (reads.Count == 0)
             {
                 return;
@@ -767,57 +767,57 @@ namespace LanmeLio.LabelScanner
                 }
             }
 
-            Found v3 = Pick(volts, false);
-            if (v3 != null)
+            Found volt = Pick(volts, false);
+            if (volt != null)
             {
-                info.Volts = v3.Value;
-                info.VoltWords.AddRange(v3.Words);
+                info.Volts = volt.Value;
+                info.VoltWords.AddRange(volt.Words);
                 // ChargeVolts is the first charge or limit reading that is higher than the chosen
                 // voltage.
-                Found hi = volts.FirstOrDefault(f => f.Rank == 2 && f.Value > v3.Value);
+                Found hi = volts.FirstOrDefault(f => f.Rank == 2 && f.Value > volt.Value);
                 if (hi != null)
                 {
                     info.ChargeVolts = hi.Value;
                 }
             }
-            Found m2 = Pick(mah, true);
-            if (m2 != null)
+            Found capacity = Pick(mah, true);
+            if (capacity != null)
             {
-                info.Mah = (int)m2.Value;
-                info.CapacityWords.AddRange(m2.Words);
+                info.Mah = (int)capacity.Value;
+                info.CapacityWords.AddRange(capacity.Words);
                 // MahMin is the largest other reading below the chosen one but above 85% of it.
                 // Example: typical 4400 and minimum 4200 give Mah 4400 and MahMin 4200, since 4200
                 // is above 3740.
-                Found low = mah.Where(f => f.Value < m2.Value && f.Value > m2.Value * 0.85)
+                Found low = mah.Where(f => f.Value < capacity.Value && f.Value > capacity.Value * 0.85)
                     .OrderByDescending(f => f.Value).FirstOrDefault();
                 if (low != null)
                 {
                     info.MahMin = (int)low.Value;
                 }
             }
-            Found w2 = Pick(wh, true);
+            Found energy = Pick(wh, true);
             // A Wh figure that contradicts V x mAh is likely an OCR slip; prefer one that agrees.
-            if (w2 != null && info.Volts != null && info.Mah != null)
+            if (energy != null && info.Volts != null && info.Mah != null)
             {
                 double expected = info.Volts.Value * info.Mah.Value / 1000.0;
                 // Example: 14.8 V x 4400 mAh gives 65.12 Wh. A 56 Wh reading is 14% off and is
                 // kept. A 45 Wh reading is 31% off and is swapped for any reading within 8%, such
                 // as 65.
-                if (Math.Abs(w2.Value - expected) / expected > 0.15)
+                if (Math.Abs(energy.Value - expected) / expected > 0.15)
                 {
                     Found agree = wh.Where(f => Math.Abs(f.Value - expected) / expected <= 0.08)
                                     .OrderBy(f => Math.Abs(f.Value - expected)).FirstOrDefault();
                     if (agree != null)
                     {
-                        w2 = agree;
+                        energy = agree;
                     }
                 }
             }
-            if (w2 != null)
+            if (energy != null)
             {
-                info.Wh = w2.Value;
-                info.CapacityWords.AddRange(w2.Words);
-                Found low = wh.Where(f => f.Value < w2.Value && f.Value > w2.Value * 0.85)
+                info.Wh = energy.Value;
+                info.CapacityWords.AddRange(energy.Words);
+                Found low = wh.Where(f => f.Value < energy.Value && f.Value > energy.Value * 0.85)
                     .OrderByDescending(f => f.Value).FirstOrDefault();
                 if (low != null)
                 {
@@ -1022,8 +1022,8 @@ namespace LanmeLio.LabelScanner
                 double calc = info.Volts.Value * info.Mah.Value / 1000.0;
                 // Either Wh or WhMin may agree. The difference is taken relative to Wh, and more
                 // than 12% flags the label as inconsistent.
-                double deltaMax = Math.Min(Math.Abs(calc - info.Wh.Value), Math.Abs(calc - (info.WhMin ?? info.Wh.Value))) / info.Wh.Value;
-                if (deltaMax > 0.12)
+                double delta = Math.Min(Math.Abs(calc - info.Wh.Value), Math.Abs(calc - (info.WhMin ?? info.Wh.Value))) / info.Wh.Value;
+                if (delta > 0.12)
                 {
                     info.Inconsistent = true;
                 }

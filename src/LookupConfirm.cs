@@ -177,17 +177,17 @@ namespace LanmeLio.LabelScanner
                 // Fallback asks for the primary reading alone. sent still holds every number
                 // tried, so a battery matching any of them still counts as exact. Find makes at
                 // most three requests in all.
-                LookupResponse r2 = Request(primary, primary, outcome.Wh, preferBundled, outcome);
-                string hit2 = ExactPn(r2, sent);
-                if (hit2 != null)
+                LookupResponse fallback = Request(primary, primary, outcome.Wh, preferBundled, outcome);
+                string fallbackHit = ExactPn(fallback, sent);
+                if (fallbackHit != null)
                 {
                     outcome.Kind = MatchKind.Exact;
-                    outcome.MatchedPn = hit2;
-                    outcome.Response = r2;
+                    outcome.MatchedPn = fallbackHit;
+                    outcome.Response = fallback;
                     return outcome;
                 }
 
-                return Similar(outcome, r2, primary);
+                return Similar(outcome, fallback, primary);
             }
             catch (HttpFailure err)
             {
@@ -319,28 +319,28 @@ namespace LanmeLio.LabelScanner
             // Caught in Find, which turns it into a readable error outcome.
             if (top == null) throw new FormatException("Unexpected JSON.");
 
-            var out_ = new LookupResponse();
+            var response = new LookupResponse();
 
             IDictionary<string, object> part = Json.Obj(top, "part");
             if (part != null)
             {
-                out_.PartPn = Text(Json.Str(part, "pn"), 60);
-                out_.PartUrl = SafeUrl(Json.Str(part, "url"));
-                out_.PartCount = Int(Json.Num(part, "battery_count"));
+                response.PartPn = Text(Json.Str(part, "pn"), 60);
+                response.PartUrl = SafeUrl(Json.Str(part, "url"));
+                response.PartCount = Int(Json.Num(part, "battery_count"));
             }
 
             IDictionary<string, object> laptop = Json.Obj(top, "laptop");
             if (laptop != null)
             {
-                out_.LaptopName = Text(Json.Str(laptop, "name"), 120);
-                out_.LaptopUrl = SafeUrl(Json.Str(laptop, "url"));
+                response.LaptopName = Text(Json.Str(laptop, "name"), 120);
+                response.LaptopUrl = SafeUrl(Json.Str(laptop, "url"));
             }
 
             foreach (object o in Json.Arr(top, "batteries"))
             {
                 // Keeps at most 8 batteries. Entries dropped for lacking both title and part
                 // number don't use up a slot.
-                if (out_.Batteries.Count >= 8) break;
+                if (response.Batteries.Count >= 8) break;
                 var b = new FoundBattery
                 {
                     Title = Text(Json.Str(o, "title"), 160),
@@ -361,12 +361,12 @@ namespace LanmeLio.LabelScanner
                     if (cleaned != null && b.TopModels.Count < 6) b.TopModels.Add(cleaned);
                 }
                 // An entry needs a title or a part number to be shown at all.
-                if (b.Title != null || b.PartNumber != null) out_.Batteries.Add(b);
+                if (b.Title != null || b.PartNumber != null) response.Batteries.Add(b);
             }
 
-            out_.SearchUrl = SafeUrl(Json.Str(top, "search_url"));
-            out_.GuideUrl = SafeUrl(Json.Str(top, "guide_url"));
-            return out_;
+            response.SearchUrl = SafeUrl(Json.Str(top, "search_url"));
+            response.GuideUrl = SafeUrl(Json.Str(top, "guide_url"));
+            return response;
         }
 
         /// <summary>

@@ -843,11 +843,11 @@ namespace LanmeLio.LabelScanner
                     // Link preference: the site's part page, then its search page, then a link
                     // built from the matched number and the label specs.
                     var open = r.PartUrl ?? r.SearchUrl ?? this.BatteryLink(lo.MatchedPn);
-                    var more2 = new Item(Tone.Neutral, "All batteries and laptops for " + lo.MatchedPn,
+                    var allForPart = new Item(Tone.Neutral, "All batteries and laptops for " + lo.MatchedPn,
                         "Originals and compatible replacements, the laptop models they fit, and how to check the connector before you buy.")
                         { Glyph = Glyphs.Globe };
-                    more2.WithAction("Open on lanmelio.com", Glyphs.Globe, () => Links.Open(this, open));
-                    items.Add(more2);
+                    allForPart.WithAction("Open on lanmelio.com", Glyphs.Globe, () => Links.Open(this, open));
+                    items.Add(allForPart);
                     if (r.LaptopName != null)
                     {
                         this.showLaptop = true;
@@ -987,8 +987,8 @@ namespace LanmeLio.LabelScanner
             foreach (var m in b.TopModels)
             {
                 // Drop a trailing note in parentheses.
-                var base_ = Regex.Replace(m, @"\s*\([^)]*\)\s*$", "").Trim();
-                if (base_.Length > 0 && !names.Contains(base_)) names.Add(base_);
+                var name = Regex.Replace(m, @"\s*\([^)]*\)\s*$", "").Trim();
+                if (name.Length > 0 && !names.Contains(name)) names.Add(name);
             }
             if (names.Count == 0)
                 return b.ModelCount > 0 ? "Fits " + Fmt.Plural(b.ModelCount.Value, "laptop model", "laptop models") + "." : null;

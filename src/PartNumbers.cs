@@ -235,11 +235,11 @@ namespace LanmeLio.LabelScanner
             // Case is kept here because Options and Cost treat 'l', 'o', 'i', 's' and 'z'
             // differently from their capitals. Upper-casing happens per reading below.
             string t = (raw ?? "").Trim().Trim('-', '.', ':', ';', ',', '#', '*', '(', ')', '[', ']', '\'', '"');
-            var upper = new List<char>();
+            var chars = new List<char>();
             foreach (char r in t)
             {
                 char c = r == '\u2013' || r == '\u2014' || r == '\u2012' || r == '\u2010' || r == '\u2011' || r == '\u2212' || r == '_' ? '-' : r;
-                if (!char.IsWhiteSpace(c)) upper.Add(c);
+                if (!char.IsWhiteSpace(c)) chars.Add(c);
             }
 
             // Which characters can be read two ways, and where.
@@ -247,39 +247,39 @@ namespace LanmeLio.LabelScanner
             // At most 10 ambiguous positions are varied, which caps the loop at 1024 combinations,
             // or 2048 readings with the 'l' pass. Later ambiguous characters keep their scanned
             // form, upper-cased. "B41N1513" has five such positions and gives 32 combinations.
-            for (int i = 0; i < upper.Count && choice.Count < 10; i++)
-                if (Options(upper[i]) != null) choice.Add(i);
+            for (int i = 0; i < chars.Count && choice.Count < 10; i++)
+                if (Options(chars[i]) != null) choice.Add(i);
 
             var results = new List<Reading>();
             int combos = 1 << choice.Count;
             for (int mask = 0; mask < combos; mask++)
             {
                 double cost = 0;
-                var b = new StringBuilder(upper.Count);
+                var b = new StringBuilder(chars.Count);
                 int k = 0;
-                for (int i = 0; i < upper.Count; i++)
+                for (int i = 0; i < chars.Count; i++)
                 {
                     // choice is in ascending order, so k advances in step with i.
                     if (k < choice.Count && choice[k] == i)
                     {
-                        string[] o = Options(upper[i]);
+                        string[] o = Options(chars[i]);
                         // Bit k of mask picks entry 0 or entry 1 for the k-th ambiguous position.
                         string pick = o[(mask >> k) & 1];
-                        cost += Cost(upper[i], pick);
+                        cost += Cost(chars[i], pick);
                         b.Append(pick);
                         k++;
                     }
-                    else b.Append(char.ToUpperInvariant(upper[i]));
+                    else b.Append(char.ToUpperInvariant(chars[i]));
                 }
                 string text = b.ToString();
                 AddReading(results, text, cost);
                 // A lower-case l may also be a capital L.
-                if (upper.Contains('l'))
+                if (chars.Contains('l'))
                 {
-                    // Every pick is one character, so text is as long as upper and index i lines
+                    // Every pick is one character, so text is as long as chars and index i lines
                     // up. Every 'l' position becomes 'L', whatever the mask picked there.
                     var v = new StringBuilder(text);
-                    for (int i = 0; i < upper.Count; i++) if (upper[i] == 'l') v[i] = 'L';
+                    for (int i = 0; i < chars.Count; i++) if (chars[i] == 'l') v[i] = 'L';
                     AddReading(results, v.ToString(), cost + 0.6);
                 }
             }
@@ -389,7 +389,7 @@ namespace LanmeLio.LabelScanner
         }
 
         /// <summary>Small cost for reading a character the way the scanner already
-        /// printed it, larger for crossing the 0/Q/D and 1/l groups scan_engine
+        /// printed it, larger for crossing the 0/Q/D and 1/l groups the OCR engine
         /// itself treats as different faces of one mark.</summary>
         private static double Cost(char raw, string option)
         {

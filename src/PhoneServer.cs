@@ -220,11 +220,11 @@ namespace LanmeLio.LabelScanner {
       // reserve that sends nothing while the first one uploads, so a blocking
       // read here would stall on that idle socket until its timeout. The pause
       // stays short so real browser preconnects shed quickly when another socket produced data.
-      var until = DateTime.UtcNow;
+      var since = DateTime.UtcNow;
       // Polls in 100 ms steps (the argument is microseconds) so stopping is noticed promptly.
       while (!client.Client.Poll(100000, SelectMode.SelectRead)) {
         if (stopping) return;
-        var idle = DateTime.UtcNow - until;
+        var idle = DateTime.UtcNow - since;
         if (idle > TimeSpan.FromMilliseconds(HeaderTimeoutMs)) return;              // nothing ever sent
         if (idle > TimeSpan.FromMilliseconds(1200) && listener.Pending()) return;  // preconnect likely
       }
