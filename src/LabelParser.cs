@@ -13,7 +13,6 @@ namespace LanmeLio.LabelScanner
     static class LabelParser
     {
         static readonly CultureInfo C = CultureInfo.InvariantCulture;
-        const RegexOptions O = RegexOptions.CultureInvariant;
         /// <summary>
         /// The lookbehind keeps the match from starting inside another number or a range. "\d \d"
         /// rejoins a digit pair split by OCR. Example: "1 4,8 V" becomes 14.8. The 3 to 26 V range
@@ -314,8 +313,8 @@ namespace LanmeLio.LabelScanner
         static bool IsSeparator(string raw)
         {
             string t = raw.Trim();
-            // 65306 is the full-width colon, also trimmed at the value start.
-            return t.Length > 0 && t.All(c => c == ':' || c == '#' || c == '-' || c == '=' || c == '.' || c == 65306 || c == '|');
+            // The full-width colon is also trimmed at the value start.
+            return t.Length > 0 && t.All(c => c == ':' || c == '#' || c == '-' || c == '=' || c == '.' || c == '：' || c == '|');
         }
 
         static void FindLabelled(List<List<Tok>> toks, Dictionary<string, PnCandidate> cands, double medianH)
@@ -432,7 +431,6 @@ namespace LanmeLio.LabelScanner
                     // Values after serial-type keywords never become candidates.
                     if (!serial && candText != null)
                     {
-                        string label = kw;
                         string cleanCandidate = PartNumbers.Clean(candText);
                         if (kw == "DP/N" && cleanCandidate.Length == 6 && cleanCandidate[0] == '0')
                         {
@@ -440,7 +438,7 @@ namespace LanmeLio.LabelScanner
                         }
                         if (PartNumbers.Plausible(candText, true))
                         {
-                            Add(cands, candText, label, used, medianH);
+                            Add(cands, candText, kw, used, medianH);
                         }
                     }
                 }

@@ -373,12 +373,12 @@ namespace LanmeLio.LabelScanner
         /// Zero, negative and infinite values become null, so a missing stat and a bogus stat look
         /// the same.
         /// </summary>
-        private static double? Positive(double? v) { return v.HasValue && v.Value > 0 && !double.IsNaN(v.Value) && !double.IsInfinity(v.Value) ? v : (double?)null; }
+        private static double? Positive(double? v) { return v.HasValue && v.Value > 0 && !double.IsNaN(v.Value) && !double.IsInfinity(v.Value) ? v : null; }
         /// <summary>
         /// Out-of-range values become null instead of being cast, so the value can't come out
         /// wrapped. In-range values are rounded, not truncated: 2.6 gives 3.
         /// </summary>
-        private static int? Int(double? v) { return !v.HasValue || v.Value < int.MinValue || v.Value > int.MaxValue ? (int?)null : (int?)(int)Math.Round(v.Value); }
+        private static int? Int(double? v) { return !v.HasValue || v.Value < int.MinValue || v.Value > int.MaxValue ? (int?)null : (int)Math.Round(v.Value); }
 
         // Strips control characters and caps the length. Returns null for anything
         // that ends up empty, so callers can treat missing and blank the same way.

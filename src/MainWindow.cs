@@ -329,7 +329,6 @@ namespace LanmeLio.LabelScanner
 
         private void LoadFile(string path, string origin)
         {
-            var captured = path;
             this.BeginScan("Opening the photo…");
             // Read after BeginScan has incremented scanGen, so this job owns the new generation.
             // Every callback below is checked against it.
@@ -337,13 +336,13 @@ namespace LanmeLio.LabelScanner
             this.RunAsync(
                 () =>
                 {
-                    var info = new FileInfo(captured);
+                    var info = new FileInfo(path);
                     if (!info.Exists) throw new ImageLoadException("The file can't be found.");
                     // 60 MB is 62,914,560 bytes (60 × 1024 × 1024). The size is checked before the
                     // whole file is read into memory.
                     if (info.Length > 62914560L)
                         throw new ImageLoadException("The file is too large (over 60 MB). Please use a smaller photo.");
-                    var data = File.ReadAllBytes(captured);
+                    var data = File.ReadAllBytes(path);
                     using (var bmp = Imaging.Load(data))
                         return this.Scan(bmp, origin, null, gen);
                 },
@@ -428,20 +427,18 @@ namespace LanmeLio.LabelScanner
 
         private void Progress(string status, int gen)
         {
-            MethodInvoker beat = null;
             try
             {
                 // Progress is reported from the scan thread. BeginInvoke needs a live handle, and
                 // the catch covers the window closing between this check and the call.
                 if (this.IsDisposed || !this.IsHandleCreated) return;
-                if (beat == null)
-                    beat = () =>
-                    {
-                        // A progress message is applied only while this scan is still the current
-                        // one and the window is still in the scanning view.
-                        if (gen == this.scanGen && this.view == View.Scanning)
-                            this.progress.Set(status, "Windows OCR reads the photo on this PC. Labels photographed sideways or upside down are turned automatically.");
-                    };
+                MethodInvoker beat = () =>
+                {
+                    // A progress message is applied only while this scan is still the current
+                    // one and the window is still in the scanning view.
+                    if (gen == this.scanGen && this.view == View.Scanning)
+                        this.progress.Set(status, "Windows OCR reads the photo on this PC. Labels photographed sideways or upside down are turned automatically.");
+                };
                 this.BeginInvoke(beat);
             }
             catch (InvalidOperationException) { }
@@ -636,9 +633,7 @@ namespace LanmeLio.LabelScanner
                     cells += " (" + l.Series + " in series × " + l.Parallel + " parallel)";
                 else if (l.Series.HasValue && l.Series.Value == l.Cells.Value)
                     cells += " in series";
-                if (l.CellCode != null && !Regex.IsMatch(l.CellCode, @"^\dS\dP$"))
-                    cells += "  ·  " + l.CellCode;
-                else if (l.CellCode != null)
+                if (l.CellCode != null)
                     cells += "  ·  " + l.CellCode;
                 rows.Add(new KvRow("Cells", cells));
             }
@@ -1055,20 +1050,18 @@ namespace LanmeLio.LabelScanner
 
         private void OnPhonePhoto(PhoneServer s, byte[] bytes)
         {
-            MethodInvoker invoke = null;
             try
             {
                 if (this.IsDisposed || !this.IsHandleCreated) return;
-                if (invoke == null)
-                    invoke = () =>
-                    {
-                        // Photos from a server that is no longer current are ignored.
-                        if (!ReferenceEquals(s, this.server)) return;
-                        this.Test("phone-photo bytes=" + bytes.Length);
-                        this.phoneCard.SetStatus("Photo received at " + DateTime.Now.ToString("HH:mm", C) +
-                            " — reading the label. Send another any time.", Tone.Good);
-                        this.LoadBytes(bytes, "phone");
-                    };
+                MethodInvoker invoke = () =>
+                {
+                    // Photos from a server that is no longer current are ignored.
+                    if (!ReferenceEquals(s, this.server)) return;
+                    this.Test("phone-photo bytes=" + bytes.Length);
+                    this.phoneCard.SetStatus("Photo received at " + DateTime.Now.ToString("HH:mm", C) +
+                        " — reading the label. Send another any time.", Tone.Good);
+                    this.LoadBytes(bytes, "phone");
+                };
                 this.BeginInvoke(invoke);
             }
             catch (InvalidOperationException) { }
@@ -1076,21 +1069,19 @@ namespace LanmeLio.LabelScanner
 
         private void OnPhoneExpired(PhoneServer s)
         {
-            MethodInvoker invoke = null;
             try
             {
                 if (this.IsDisposed || !this.IsHandleCreated) return;
-                if (invoke == null)
-                    invoke = () =>
-                    {
-                        // Only the current server's expiry clears the field and updates the card,
-                        // so a replaced server cannot stop the new one's display.
-                        if (!ReferenceEquals(s, this.server)) return;
-                        this.server = null;
-                        this.Test("phone-expired");
-                        this.phoneCard.Stopped("Stopped after 10 minutes to keep your PC private. Click Start again for a new code.");
-                        this.Relayout();
-                    };
+                MethodInvoker invoke = () =>
+                {
+                    // Only the current server's expiry clears the field and updates the card,
+                    // so a replaced server cannot stop the new one's display.
+                    if (!ReferenceEquals(s, this.server)) return;
+                    this.server = null;
+                    this.Test("phone-expired");
+                    this.phoneCard.Stopped("Stopped after 10 minutes to keep your PC private. Click Start again for a new code.");
+                    this.Relayout();
+                };
                 this.BeginInvoke(invoke);
             }
             catch (InvalidOperationException) { }
@@ -1156,10 +1147,9 @@ namespace LanmeLio.LabelScanner
             var path = DroppedFile(e.Data);
             if (path != null)
             {
-                var captured = path;
                 // Runs after the drop event has returned, so the drag source isn't held while the
                 // view switches to scanning.
-                this.BeginInvoke(new MethodInvoker(() => this.LoadFile(captured, "drop")));
+                this.BeginInvoke(new MethodInvoker(() => this.LoadFile(path, "drop")));
             }
             else if (e.Data.GetDataPresent(DataFormats.Bitmap))
             {

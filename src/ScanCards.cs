@@ -417,9 +417,8 @@ namespace LanmeLio.LabelScanner
             foreach (var part in (otherNumbers ?? Enumerable.Empty<string>()).Take(3))
             {
                 var link = new FlatButton(T, part, ButtonKind.Link, null) { Compact = true };
-                string captured = part;
                 // The link first puts its number in the box, so the box shows what was searched.
-                link.Click += delegate { PartNumber = captured; if (OtherSearch != null) OtherSearch(captured); };
+                link.Click += delegate { PartNumber = part; if (OtherSearch != null) OtherSearch(part); };
                 AddButton(link);
                 others.Add(link);
             }
