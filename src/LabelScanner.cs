@@ -2,15 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.Globalization;
 using System.Linq;
-using System.Windows.Forms;
-using Windows.Foundation;
-using Windows.Globalization;
-using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
-using Windows.Storage.Streams;
 using LanmeLio.Kit;
 
 namespace LanmeLio.LabelScanner

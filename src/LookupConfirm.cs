@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using System.Windows.Forms;
 using LanmeLio.Kit;
 
 namespace LanmeLio.LabelScanner

@@ -1,13 +1,7 @@
 using System;
 using System.Drawing;
-using System.IO.Compression;
-using System.Media;
 using System.Threading;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
-using Windows.Globalization;
 using Windows.Graphics.Imaging;
-using Windows.Media.Ocr;
 using Windows.Storage.Streams;
 
 namespace LanmeLio.LabelScanner
@@ -30,7 +24,7 @@ namespace LanmeLio.LabelScanner
             // this method has returned, while the operation keeps running in the
             // background. Setting the flag then touches a handle `using` has disposed,
             // which is ignored: a finishing operation has nothing left to say anyway.
-            using (var done = new System.Threading.ManualResetEvent(false))
+            using (var done = new ManualResetEvent(false))
             {
                 // The handler is attached after the operation has started. An operation that has
                 // already finished calls it as soon as it is assigned, so no completion is missed.
@@ -67,7 +61,7 @@ namespace LanmeLio.LabelScanner
         /// </summary>
         public static T Wait<T, TProgress>(Windows.Foundation.IAsyncOperationWithProgress<T, TProgress> op, int timeoutMs)
         {
-            using (var done = new System.Threading.ManualResetEvent(false))
+            using (var done = new ManualResetEvent(false))
             {
                 op.Completed = (info, status) =>
                 {
@@ -125,20 +119,20 @@ namespace LanmeLio.LabelScanner
             return bmp;
         }
 
-        public static Windows.Graphics.Imaging.SoftwareBitmap ToSoftwareBitmap(Bitmap bmp)
+        public static SoftwareBitmap ToSoftwareBitmap(Bitmap bmp)
         {
             // A GDI+ Format32bppArgb buffer is byte order B G R A in memory, which is
             // exactly Bgra8, so it is handed across unchanged.
             var px = Pixels(bmp);
             // Every pixel is made fully opaque.
             for (var i = 3; i < px.Length; i += 4) px[i] = 255;
-            var w = new Windows.Storage.Streams.DataWriter();
+            var w = new DataWriter();
             w.WriteBytes(px);
             var buf = w.DetachBuffer();
             // With every alpha at 255, premultiplied and straight colour values are the same, so
             // Premultiplied changes no pixel. CreateCopyFromBuffer copies, so buf is not held
             // afterwards.
-            return Windows.Graphics.Imaging.SoftwareBitmap.CreateCopyFromBuffer(buf, Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, bmp.Width, bmp.Height, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied);
+            return SoftwareBitmap.CreateCopyFromBuffer(buf, BitmapPixelFormat.Bgra8, bmp.Width, bmp.Height, BitmapAlphaMode.Premultiplied);
         }
 
         /// <summary>
@@ -147,9 +141,9 @@ namespace LanmeLio.LabelScanner
         /// </summary>
         public static Bitmap Decode(byte[] encoded, int maxSide)
         {
-            using (var stream = new Windows.Storage.Streams.InMemoryRandomAccessStream())
+            using (var stream = new InMemoryRandomAccessStream())
             {
-                using (var writer = new Windows.Storage.Streams.DataWriter(stream.GetOutputStreamAt(0)))
+                using (var writer = new DataWriter(stream.GetOutputStreamAt(0)))
                 {
                     writer.WriteBytes(encoded);
                     Wait(writer.StoreAsync(), 15000);
@@ -174,7 +168,7 @@ namespace LanmeLio.LabelScanner
                 // Left at its defaults, the transform decodes at native size.
                 if (scale < 1.0) { transform.ScaledWidth = sw; transform.ScaledHeight = sh; transform.InterpolationMode = BitmapInterpolationMode.Fant; }
                 var data = Wait(decoder.GetPixelDataAsync(
-                    Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Ignore,
+                    BitmapPixelFormat.Bgra8, BitmapAlphaMode.Ignore,
                     transform, ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage), 30000);
                 var px = data.DetachPixelData();
                 // An EXIF orientation that turns the image a quarter swaps the width and
