@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using LanmeLio.Kit;
 
 namespace LanmeLio.LabelScanner
 {
@@ -8,7 +9,7 @@ namespace LanmeLio.LabelScanner
     {
         private static readonly Dictionary<string, Font> Cache = new Dictionary<string, Font>();
 
-        public static Font Get(LanmeLio.Kit.Theme t, int size)
+        public static Font Get(Theme t, int size)
         {
             string key = t.Scale + "/" + size;
             Font font;
