@@ -139,6 +139,12 @@ namespace LanmeLio.LabelScanner
             return b.ToString();
         }
 
+        /// <summary>The dash variants and the underscore, which Clean and Readings both turn into '-'.</summary>
+        private static bool IsDash(char c)
+        {
+            return c == '\u2013' || c == '\u2014' || c == '\u2012' || c == '\u2010' || c == '\u2011' || c == '\u2212' || c == '_';
+        }
+
         /// <summary>Returns a display-cleaned candidate or "" if it isn't one.</summary>
         public static string Clean(string s)
         {
@@ -149,8 +155,7 @@ namespace LanmeLio.LabelScanner
                 char c = raw;
                 // Dash variants and underscore all become '-', so the dash checks in Plausible
                 // only have to look for one character.
-                if (c == '\u2013' || c == '\u2014' || c == '\u2012' || c == '\u2010' ||
-                    c == '\u2011' || c == '\u2212' || c == '_') c = '-';
+                if (IsDash(c)) c = '-';
                 // Whitespace is dropped anywhere, which joins split tokens: "A32N 1405" becomes
                 // "A32N1405".
                 if (char.IsWhiteSpace(c)) continue;
@@ -238,7 +243,7 @@ namespace LanmeLio.LabelScanner
             var chars = new List<char>();
             foreach (char r in t)
             {
-                char c = r == '\u2013' || r == '\u2014' || r == '\u2012' || r == '\u2010' || r == '\u2011' || r == '\u2212' || r == '_' ? '-' : r;
+                char c = IsDash(r) ? '-' : r;
                 if (!char.IsWhiteSpace(c)) chars.Add(c);
             }
 
