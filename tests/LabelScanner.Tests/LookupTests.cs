@@ -1,6 +1,4 @@
 using System;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -102,13 +100,10 @@ public class LookupTests
                 window.Show();
                 Func<string, string> line = word => File.ReadAllLines(log).FirstOrDefault(l => l.Split(' ')[1] == word);
                 WaitFor(() => line("phone-url") != null);
-                using (var blank = new Bitmap(40, 30))
-                using (var jpeg = new MemoryStream())
                 using (var phone = new WebClient())
                 {
-                    blank.Save(jpeg, ImageFormat.Jpeg);
                     phone.Headers[HttpRequestHeader.ContentType] = "image/jpeg";
-                    phone.UploadData(line("phone-url").Split(' ')[2], jpeg.ToArray());
+                    phone.UploadData(line("phone-url").Split(' ')[2], PhoneTests.Jpeg());
                 }
                 WaitFor(() => line("scan") != null);
                 Application.DoEvents();

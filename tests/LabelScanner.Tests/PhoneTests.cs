@@ -24,7 +24,8 @@ public class PhoneTests
         }
     }
 
-    private static byte[] Jpeg()
+    // A blank 40 by 30 photo, as a phone would send it.
+    internal static byte[] Jpeg()
     {
         using (var bmp = new Bitmap(40, 30))
         using (var ms = new MemoryStream())
